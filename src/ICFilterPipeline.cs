@@ -195,10 +195,9 @@ namespace ImageSource
                 GC.Collect();
                 // Buffers and devices hold native resources, so they are collected before a new
                 // device is made in UpdatePipeline.
-                GC.WaitForFullGCComplete();
             }
         }
-        public void UpdatePipeline(DeviceType type,ImageSource source, ImageType fmt = ImageType.R8)
+        public void UpdatePipeline(FilterLibNet.DeviceType type,ImageSource source, ImageType fmt = ImageType.R8)
         {
             // ClosePipeline takes the lock itself. A Run may slip in between the two lock blocks,
             // but it sees _hasPipeline false and returns null.
@@ -210,7 +209,7 @@ namespace ImageSource
                 int w = _videoDevice.VideoFormatCurrrent.Width;
                 int h = _videoDevice.VideoFormatCurrrent.Height;
 
-                _isGpuPipeline = type == DeviceType.GPU_PREFERRED;
+                _isGpuPipeline = type == FilterLibNet.DeviceType.GPU_PREFERRED;
                 _device = new Device(type);
                 _pipeline = new FilterPipeline(_device);
                 // Both flags make the next Run rebuild the source buffer and the output pool
@@ -218,7 +217,7 @@ namespace ImageSource
                 _UpdateSrcBuffer = true;
                 _releaseBufferCollection = true;
                 // Stacking filter
-                if (type == DeviceType.GPU_PREFERRED && source.ToString() != "DMK 37UX250-P" && !String.IsNullOrEmpty(_videoDevice.VideoFormat))
+                if (type == FilterLibNet.DeviceType.GPU_PREFERRED && source.ToString() != "DMK 37UX250-P" && !String.IsNullOrEmpty(_videoDevice.VideoFormat))
                 {
                     if (_videoDevice.VideoFormat.Contains("Y800") || _videoDevice.VideoFormat.Contains("Y16"))
                     {
@@ -230,7 +229,7 @@ namespace ImageSource
                 }
                 _pipeline.AddFilter("debayer");
                 _pipeline.AddFilter("sharpness_denoise");
-                if (type == DeviceType.GPU_PREFERRED)
+                if (type == FilterLibNet.DeviceType.GPU_PREFERRED)
                 {
                     _pipeline.AddFilter("perspective");
                     _pipeline.AddFilter("vingetting");

@@ -719,7 +719,6 @@ namespace ImageSource
           // Forces a full collection and waits for finalizers, so device resources are released
           // before Dispose returns.
           System.GC.Collect();
-          System.GC.WaitForFullGCComplete();
           System.GC.WaitForPendingFinalizers();
         }
       }

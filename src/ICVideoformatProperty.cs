@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using TIS.Imaging;
-using Util.ExtensionMethods;
 
 namespace ImageSource
 {

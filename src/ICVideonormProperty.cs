@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TIS.Imaging;
-using Util.ExtensionMethods;
 
 namespace ImageSource
 {
@@ -117,7 +116,7 @@ namespace ImageSource
                 }
 
                 _values = _source.IC.VideoNorms.Select(fps => fps.Name).ToList();
-                _default = _source.IC.VideoNorms[0];
+                _default = _source.IC.VideoNorms[0].Name;
 
                 Reset();
             }

@@ -602,7 +602,7 @@ namespace ImageSource
             _filterPipeline = new ICFilterPipeline(this);
             _filterPipeline.PipelineChange += new EventHandler(_filterPipeline_PipelineChange);
             _filterPipeline.PipelineChanged += new EventHandler(_filterPipeline_PipelineChanged);
-            _filterPipeline.UpdatePipeline(_DeviceSettings.GPU ? DeviceType.Direct3D11 : DeviceType.CPU, Source, FilterLibNet.ImageType.Unknown);
+            _filterPipeline.UpdatePipeline(_DeviceSettings.GPU ? FilterLibNet.DeviceType.Direct3D11 : FilterLibNet.DeviceType.CPU, Source, FilterLibNet.ImageType.Unknown);
         }
 
         private void CreateFilterProperties()
@@ -959,7 +959,7 @@ namespace ImageSource
             get { return _source.LiveVideoRunning; }
         }
 
-        public T FindInterface<T>(PropertyID propertyID, PropertyElementID elementID) where T : PropertyInterface
+        public T FindInterface<T>(PropertyID propertyID, PropertyElementID elementID) where T : class, PropertyInterface
         {
             return Properties?.FirstOrDefault(p => p.ID == propertyID)?.Elements.FirstOrDefault(e => e.ID == elementID)?.Interfaces.FirstOrDefault(itf =>
                     {

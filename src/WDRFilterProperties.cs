@@ -20,7 +20,7 @@ namespace ImageSource
             elements.Add(AddSwitchProperty(PropertyElementID.Value, false));
 
             elements.Add(AddListElem(
-                               PropertyElementID.PolarizationMode,
+                               PropertyElementID.ViewMode,
                                "SplitView",
                                "SplitView",
                                 "SplitView",
