@@ -159,7 +159,13 @@ namespace ImageSource
             public bool Switch
             {
                 get { return _itf.Switch; }
-                set { Change(() => _itf.Switch = value); }
+                set
+                {
+                    // Writing the current value raises no events, so loading or resetting an unchanged
+                    // multi-frame output switch does not run ICImageSource's WDR restore unprepared.
+                    if (value != _itf.Switch)
+                        Change(() => _itf.Switch = value);
+                }
             }
 
             public bool Default => _itf.Default;

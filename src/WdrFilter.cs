@@ -54,7 +54,6 @@ namespace ImageSource
                 sum[i] /= frames;
                 max = Math.Max(max, sum[i]);
             }
-            double scale = AutoExposure && max > 0 ? 65535.0 / max : 1.0;
 
             using (var data = output.GetImageData(ImageLockMode.WriteOnly))
             {
@@ -62,7 +61,7 @@ namespace ImageSource
                 {
                     ushort* row = (ushort*)(data.BytePtr + y * data.Stride);
                     for (int x = 0; x < data.Width; x++)
-                        row[x] = (ushort)(sum[y * data.Width + x] * scale);
+                        row[x] = (ushort)(AutoExposure && max > 0 ? sum[y * data.Width + x] * 65535L / max : sum[y * data.Width + x]);
                 }
             }
         }
