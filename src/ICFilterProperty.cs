@@ -233,7 +233,7 @@ namespace ImageSource
             else if (param is SwitchFilterParameter)
                 interfaces.Add(new CustomSwitchInterface(element, (SwitchFilterParameter)param));
             else if (param is ListFilterParameter)
-                interfaces.Add(new CustomListInterface(element, (ListFilterParameter)param, ((ListFilterParameter)param).Default, ((ListFilterParameter)param).Values));
+                interfaces.Add(new CustomListInterface(element, (ListFilterParameter)param, ((ListFilterParameter)param).Value, ((ListFilterParameter)param).Values));
             return element;
         }
     }

@@ -191,7 +191,7 @@ namespace ImageSource
                     int r, g, b;
                     // Saturation is fixed at 1 while v / 255 is used as the value. The callers
                     // store polarization strength on that value axis.
-                    HsvToRgb(h, (float)v / 255.0f, 1, out r, out g, out b);
+                    HsvToRgb(h, 1, (float)v / 255.0f, out r, out g, out b);
                     hsv_rgb_table[h * 256 + v].r = (byte)r;
                     hsv_rgb_table[h * 256 + v].g = (byte)g;
                     hsv_rgb_table[h * 256 + v].b = (byte)b;

@@ -59,9 +59,9 @@ namespace ImageSource.Tests
                 case "PolValue":
                     return Grey((int)Math.Min(255, Math.Sqrt(Math.Pow(c[0] - c[2], 2) + Math.Pow(c[1] - c[3], 2)) / (c[0] + c[2]) * 255));
                 case "PolAngle":
-                    // The degree of polarization goes to HsvToRgb as saturation, at value 1. Cell 0 has I0 = I90 and
-                    // I45 - I135 = I0 + I90: hue 270, fully saturated; cell 1 is unpolarized: white.
-                    return y > 1 ? null : x < 2 ? new[] { 255, 0, 127 } : Grey(255);
+                    // The degree of polarization is the value, at saturation 1. Cell 0 has I0 = I90 and
+                    // I45 - I135 = I0 + I90: hue 270, fully polarized; cell 1 is unpolarized: black.
+                    return y > 1 ? null : x < 2 ? new[] { 255, 0, 127 } : Grey(0);
                 case "PolAngle3x3":
                     return null;
                 default:
