@@ -244,8 +244,6 @@ namespace FilterLibNet
 
         public int Default { get; }
 
-        public int Step => 1;
-
         public int Value
         {
             get { return _value; }

@@ -69,10 +69,6 @@ namespace TIS.Imaging
             Name = name;
             ItemID = id;
             Elements = elements;
-            foreach (var element in elements)
-            {
-                element.Parent = this;
-            }
         }
 
         public string Name { get; }
@@ -92,16 +88,11 @@ namespace TIS.Imaging
             Name = name;
             ElementID = id;
             Interfaces = interfaces;
-            foreach (var itf in interfaces)
-            {
-                itf.Parent = this;
-            }
         }
 
         public string Name { get; }
         public Guid ElementID { get; }
         public IReadOnlyList<VCDPropertyInterface> Interfaces { get; }
-        public VCDPropertyItem Parent { get; internal set; }
     }
 
     public abstract class VCDPropertyInterface
@@ -112,7 +103,6 @@ namespace TIS.Imaging
         }
 
         public Guid InterfaceID { get; }
-        public VCDPropertyElement Parent { get; internal set; }
         public bool Available => true;
         public bool ReadOnly => false;
 
@@ -147,7 +137,6 @@ namespace TIS.Imaging
         public int RangeMin { get; }
         public int RangeMax { get; }
         public int Default { get; }
-        public int Delta => 1;
     }
 
     public class VCDAbsoluteValueProperty : VCDPropertyInterface
