@@ -11,12 +11,10 @@ namespace ImageSource
     /// </summary>
     public class WdrFilter
     {
-        private ICImageSource _source;
         private ImageDescriptor[] _frames = new ImageDescriptor[4];
 
         public WdrFilter(ICImageSource source)
         {
-            _source = source;
         }
 
         public bool Enabled { get; set; }
