@@ -2,11 +2,11 @@ namespace ImageSource
 {
     public enum PropertyID
     {
-        VideoFormat,
-        Framerate,
+        BinningSkipping,
         VideoNorm,
         InputChannel,
-        BinningSkipping,
+        VideoFormat,
+        Framerate,
         Exposure,
         Gain,
         WhiteBalance,

@@ -5,7 +5,9 @@ namespace ImageSource
 {
     /// <summary>
     /// Reads and writes the properties that auto WDR works with, each through the source's
-    /// properties when called. A property that the camera lacks reads as off and ignores writes.
+    /// properties when called, except MfoEnabled, which writes the camera's switch directly so
+    /// that the property's change event does not run the WDR save and restore a second time.
+    /// A property that the camera lacks reads as off and ignores writes.
     /// </summary>
     public class VCDUtil
     {

@@ -278,10 +278,8 @@ namespace FilterLibNet
             : base(name, ParameterType.List)
         {
             _values = values;
-            Default = _value = def;
+            _value = def;
         }
-
-        public string Default { get; }
 
         public IEnumerable<string> Values => _values;
 
@@ -392,7 +390,7 @@ namespace FilterLibNet
 
     public class D3D11Device
     {
-        public enum FilterMode { NEAREST, LINEAR }
+        public enum FilterMode { NEAREST }
 
         private readonly Stack<(float, float)> _matrices = new Stack<(float, float)>();
         private float _sx = 1;

@@ -12,16 +12,11 @@ namespace TIS.Imaging
 {
     public enum PathPositions
     {
-        None,
-        Device,
-        Sink,
-        Display
+        None
     }
 
     public enum EventExecutionMode
     {
-        Invoke,
-        MultiThreaded
     }
 
     public class ICImagingControl : IDisposable

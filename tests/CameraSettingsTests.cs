@@ -101,7 +101,7 @@ namespace ImageSource.Tests
         [Fact]
         public void SavedStateLoadsIntoANewDeviceSkippingUnknownGuids()
         {
-            string saved = Path.GetTempFileName(), edited = Path.GetTempFileName(), again = Path.GetTempFileName();
+            string saved = Path.GetTempFileName(), edited = Path.GetTempFileName(), again = Path.GetTempFileName(), binned;
             try
             {
                 using (var dev = Camera.Open(Camera.Mono))
@@ -118,6 +118,9 @@ namespace ImageSource.Tests
                         dev.FindInterface<RangeInterface>(P.Brightness, E.Value).Value = -20;
                         dev.FindInterface<AbsoluetValueInterface>(P.Gamma, E.Value).Value = 1.75;
                         dev.FindInterface<SwitchInterface>(P.ToneMapping, E.Value).Switch = true;
+                        dev.VideoFormat = dev.VideoFormats.Last();
+                        dev.BinningSkipping = "binning 2x2";
+                        binned = dev.VideoFormat;
                         dev.SaveDeviceState(saved);
                     }
                     finally
@@ -136,7 +139,9 @@ namespace ImageSource.Tests
                 {
                     try
                     {
+                        Assert.Equal("none", dev.BinningSkipping);
                         dev.LoadDevieState(edited);
+                        Assert.Equal(new[] { "binning 2x2", binned }, new[] { dev.BinningSkipping, dev.VideoFormat });
                         dev.SaveDeviceState(again);
                     }
                     finally

@@ -7,13 +7,13 @@ namespace ImageSource.COM
     public interface IKSPropertySet
     {
         [PreserveSig]
-        int Set(Guid guidPropSet, int dwPropID, IntPtr pInstanceData, int cbInstanceData, IntPtr pPropData, int cbPropData);
+        int Set([In] ref Guid guidPropSet, int dwPropID, IntPtr pInstanceData, int cbInstanceData, IntPtr pPropData, int cbPropData);
 
         [PreserveSig]
-        int Get(Guid guidPropSet, int dwPropID, IntPtr pInstanceData, int cbInstanceData, IntPtr pPropData, int cbPropData, out int pcbReturned);
+        int Get([In] ref Guid guidPropSet, int dwPropID, IntPtr pInstanceData, int cbInstanceData, IntPtr pPropData, int cbPropData, out int pcbReturned);
 
         [PreserveSig]
-        int QuerySupported(Guid guidPropSet, int dwPropID, out int pTypeSupport);
+        int QuerySupported([In] ref Guid guidPropSet, int dwPropID, out int pTypeSupport);
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -29,7 +29,7 @@ namespace ImageSource.COM
         public static bool IsPropertySetSupported(IKSPropertySet ksps, Guid propertySet, int propertyID)
         {
             int support;
-            return ksps != null && ksps.QuerySupported(propertySet, propertyID, out support) == 0 && (support & KSPROPERTY_SUPPORT_GET) != 0;
+            return ksps != null && ksps.QuerySupported(ref propertySet, propertyID, out support) == 0 && (support & KSPROPERTY_SUPPORT_GET) != 0;
         }
 
         public static T Get<T>(IKSPropertySet ksps, Guid propertySet, int propertyID) where T : struct
@@ -39,7 +39,7 @@ namespace ImageSource.COM
             try
             {
                 int returned;
-                int hr = ksps.Get(propertySet, propertyID, IntPtr.Zero, 0, data, size, out returned);
+                int hr = ksps.Get(ref propertySet, propertyID, IntPtr.Zero, 0, data, size, out returned);
                 if (hr != 0)
                     throw new COMException("The property set request failed.", hr);
                 return (T)Marshal.PtrToStructure(data, typeof(T));
