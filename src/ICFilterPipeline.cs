@@ -31,6 +31,7 @@ namespace ImageSource
         private Buffer _srcBuffer;
         private Buffer _prevOutBuffer;
         private ConcurrentQueue<Buffer> _bufferCollection = new ConcurrentQueue<Buffer>();
+        private Buffer[] _poolBuffers = new Buffer[0];
         private System.Threading.ManualResetEventSlim _imageAvailableWaitHAndle = new System.Threading.ManualResetEventSlim();
         private System.Threading.ManualResetEventSlim _waitHandle = new System.Threading.ManualResetEventSlim();
         private volatile bool _isGpuPipeline;
@@ -52,7 +53,14 @@ namespace ImageSource
 
         public void ReleaseBuffer(Buffer buffer)
         {
-            _bufferCollection.Enqueue(buffer);
+            lock (this)
+            {
+                // A buffer whose pool was released since it was handed out is disposed, not queued.
+                if (_bufferCollection != null && _poolBuffers.Contains(buffer))
+                    _bufferCollection.Enqueue(buffer);
+                else
+                    buffer.Dispose();
+            }
         }
 
         private bool GetFreeBuffer(out Buffer buffer)
@@ -71,6 +79,7 @@ namespace ImageSource
             {
                 if (!_hasPipeline)
                 {
+                    TIS.Helper.InStackProfiler.EndSection();
                     return null;
                 }
 
@@ -136,12 +145,14 @@ namespace ImageSource
 					catch (Exception ex)
 					{
 						TIS.Helper.InStackProfiler.StartSection(ex.Message);
+						TIS.Helper.InStackProfiler.EndSection();
 						Util.Log.WriteLine("Filter transform failed!");
 						Util.Log.WriteException(ex);
 						// The output buffer goes back to the pool so a failed transform does not
 						// shrink it. rBuffer still holds the previous output, and that is
-						// returned.
+						// returned, once.
 						ReleaseBuffer(buffer);
+						_prevOutBuffer = null;
 						if (TransformFailed != null) TransformFailed(this, new EventArgs());
 					}
 				}
@@ -193,6 +204,7 @@ namespace ImageSource
 
                 // forcing garbage collection
                 GC.Collect();
+                GC.WaitForPendingFinalizers();
                 // Buffers and devices hold native resources, so they are collected before a new
                 // device is made in UpdatePipeline.
             }
@@ -325,9 +337,8 @@ namespace ImageSource
             while (_bufferCollection.TryDequeue(out buffer))
                 buffer.Dispose();
 
-            // Setting the pool to null makes CreateBufferCollection allocate a fresh pool. A
-            // ReleaseBuffer call that arrives after this and before the next Run hits a null
-            // queue.
+            // Setting the pool to null makes CreateBufferCollection allocate a fresh pool. Buffers
+            // still held by callers are disposed when they come back through ReleaseBuffer.
             _bufferCollection = null;
         }
         private void CreateBufferCollection()
@@ -351,6 +362,7 @@ namespace ImageSource
                     _bufferCollection.Enqueue(dstBuffer);
                     Console.WriteLine("_bufferCollection.Enqueue: " + _bufferCollection.Count);
                 }
+                _poolBuffers = _bufferCollection.ToArray();
             }
         }
     }

@@ -15,7 +15,7 @@ namespace ImageSource
       private ICImageSource _source = null;
       string _value = null;
       string _default = null;
-      List<string> _values = null;
+      List<string> _values = new List<string>();
 
       Dictionary<string, float> _fpsDict = null;
 

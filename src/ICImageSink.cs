@@ -21,7 +21,7 @@ namespace ImageSource
         private const uint MediaSampleInfoQueryMmf = 322371589u;
 
         public event EventHandler<ImageReadyEventArgs> ImageAvailable;
-        private static ImageDescriptor _cachedInstance = null;
+        private ImageDescriptor _cachedInstance = null;
 
         private WdrFilter _wdrFilter;
         private PolarizationFilter _PolarizationFilter;
@@ -120,7 +120,7 @@ namespace ImageSource
                 // Indivuelle Filter
                 if (_wdrFilter != null && _wdrFilter.Enabled)
                 {
-                    // The WDR output is 16-bit and reuses the static cached descriptor, so a later
+                    // The WDR output is 16-bit and reuses its own cached descriptor, so a later
                     // frame overwrites the data an earlier event handler received.
                     var outTmp = ImageDescriptor.Create(new Size(input.Width, input.Height), ImageType.Bpp16U, ref _cachedInstance);
                     outTmp.ID = trig;

@@ -37,7 +37,7 @@ namespace ImageSource
     private bool exposureAuto;
     private float lastGainValue;
     private int lastReferenceValue;
-    private static bool lastWbSwitch;
+    private bool lastWbSwitch;
 
     private VCDUtil VCDUtil;
 
@@ -274,6 +274,7 @@ namespace ImageSource
 
     private void CreateSink()
     {
+      _ic.Sink?.Dispose();
       FrameHandlerSink frameHandlerSink = null;
       // 8- and 16-bit mono formats keep their own frame type, RGB6 stays 64-bit colour, and every
       // other format is converted to RGB32.

@@ -66,8 +66,8 @@ namespace ImageSource
                 serial = SerialFromName(device.Name);
               }
 
-              _devices.Add(device.Name);
               _serialDict.Add(device.Name, serial);
+              _devices.Add(device.Name);
             }
           }
           catch(Exception ex)
@@ -141,7 +141,7 @@ namespace ImageSource
           var serialItem = _serialDict.First(kv => kv.Key + " (" + kv.Value + ")" == name);
           return new ICImageSource(serialItem.Key, context);
         }
-        catch
+        catch(InvalidOperationException)
         {
           if(_devices.Contains(name))
           {

@@ -114,7 +114,6 @@ namespace ImageSource
                     {
                         _source.StopLive();
                     }
-                    _value = value;
                     int vBinning = 1;
                     int hBinning = 1;
                     int vSkipping = 1;
@@ -126,14 +125,19 @@ namespace ImageSource
                         GetStandardVideoFormats(vBinning, hBinning, vSkipping, hSkipping)
                             .FirstOrDefault(
                                 fmt =>
-                                    fmt.Name.Contains(_value)
+                                    fmt.Name.Contains(value)
                                     && fmt.SkippingFactorHorizontal == hSkipping && fmt.SkippingFactorVertical == vSkipping
                                     && fmt.BinningFactorVertical == vBinning && fmt.BinningFactorHorizontal == hBinning);
 
                     if (foundFormat == null)
                     {
+                        if (runlive)
+                        {
+                            _source.StartLive();
+                        }
                         throw new Exception("Binning/Skipping/Videoformat combination issue!");
                     }
+                    _value = value;
 
                     Console.WriteLine("ICImagingControl::VideoFormat");
                     _source.IC.VideoFormat = foundFormat;
@@ -170,7 +174,7 @@ namespace ImageSource
             string _default;
             public string Default => _default;
 
-            List<string> _values;
+            List<string> _values = new List<string>();
             public IEnumerable<string> Values => _values.ToList();
 
             private void UpdateInternalList()

@@ -344,13 +344,18 @@ namespace ImageSource
                     {
                         using (var d = _transformedImageDesc.GetImageData(ImageLockMode.WriteOnly))
                         {
-
-                            ColorConversion.CopyByLines((void*)d.Ptr, d.Stride, (void*)b.Ptr, b.Stride, b.Height, d.Stride);
+                            // As in OnSnapImage, only the bottom-up CPU buffer is flipped.
+                            if (_DeviceSettings.GPU)
+                                ColorConversion.CopyByLines((void*)d.Ptr, d.Stride, (void*)b.Ptr, b.Stride, b.Height, d.Stride);
+                            else
+                                ColorConversion.CopyByLinesFlipped((void*)d.Ptr, d.Stride, (void*)b.Ptr, b.Stride, b.Height, d.Stride);
                         };
                     }
                 }
                 catch
                 {
+                    _transformedImageReady = false;
+                    throw;
                 }
                 finally
                 {
@@ -442,8 +447,11 @@ namespace ImageSource
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Util.Log.WriteException(ex);
+                if (e.Buffer != null && !e.BufferHandled)
+                    ReleaseBuffer(e.Buffer);
             }
             // Set even when processing throws, so that Stop cannot block forever.
             _waitHandle.Set();
@@ -1272,7 +1280,8 @@ namespace ImageSource
                         // Truncation keeps isy below Height, because y tops out at 255 and 255 *
                         // sy < Height.
                         int isy = (int)(y * sy);
-                        RGB32* inPtr = (RGB32*)(bd.Ptr + isy * bd.Stride);
+                        // CPU buffers are bottom-up, so row isy is counted from the last one.
+                        RGB32* inPtr = (RGB32*)(bd.Ptr + (bd.Height - 1 - isy) * bd.Stride);
                         RGB32* outIPtr = (RGB32*)(outPtr + y * outImg.Stride);
                         for (int x = 0; x < 256; x++)
                         {
@@ -1297,10 +1306,10 @@ namespace ImageSource
             if (_updateHistogram)
             {
                 TIS.Helper.InStackProfiler.StartSection("UpdateHistogramImage");
-                _updateHistogram = false;
                 if (_histogramTarget == null)
                 {
                     _histogramTarget = _filterPipeline.CreateBuffer(256, 256, FilterLibNet.ImageType.Direct3D11, true);
+                    _histImage?.Dispose();
                     _histImage = new Bitmap(256, 256, PixelFormat.Format32bppArgb);
                 }
 
@@ -1313,6 +1322,7 @@ namespace ImageSource
                     NativeMethods.MemCpy((void*)outImg.Scan0, (void*)bd.Ptr, 256 * 256 * 4);
                 }
                 _histImage.UnlockBits(outImg);
+                _updateHistogram = false;
                 // Scale factors shrink the whole frame into 256x256. A 1024x768 frame gives sx =
                 // 0.25 and sy = 0.333.
                 float sx = 256.0f / buffer.Width;

@@ -270,8 +270,8 @@ namespace ImageSource
             {
                 { "enabled", PropertyElementID.Value },
                 { "strength", PropertyElementID.PerspectiveCorrectionStrength },
-                { "v_offset", PropertyElementID.PerspectiveCorrectionOffsetX },
-                { "h_offset", PropertyElementID.PerspectiveCorrectionOffsetY },
+                { "v_offset", PropertyElementID.PerspectiveCorrectionOffsetY },
+                { "h_offset", PropertyElementID.PerspectiveCorrectionOffsetX },
             })
         {
 

@@ -21,7 +21,7 @@ namespace ImageSource.Tests
             "ToneMapping.Value=debayer.tonemapping", "ToneMapping.ToneMappingIntensity=debayer.tonemapping_intensity",
             "ToneMapping.ToneMappingContrast=debayer.tonemapping_global_brightness", "Stacking.Value=stacking.factor",
             "PerspectiveCorrection.Value=perspective.enabled", "PerspectiveCorrection.PerspectiveCorrectionStrength=perspective.strength",
-            "PerspectiveCorrection.PerspectiveCorrectionOffsetX=perspective.v_offset", "PerspectiveCorrection.PerspectiveCorrectionOffsetY=perspective.h_offset",
+            "PerspectiveCorrection.PerspectiveCorrectionOffsetX=perspective.h_offset", "PerspectiveCorrection.PerspectiveCorrectionOffsetY=perspective.v_offset",
             "Vignetting.Value=vingetting.enabled", "Vignetting.VingettingPower=vingetting.power", "Vignetting.VingettingLowerBound=vingetting.lower_bound",
             "Vignetting.VingettingHigherBound=vingetting.higher_bound", "Vignetting.VingettingInner=vingetting.inner_offset",
         };
@@ -181,8 +181,8 @@ namespace ImageSource.Tests
             Assert.Equal(TIS.Image.ImageType.BGRA_32, img.Type);
             var data = img.GetImageData(ImageLockMode.ReadOnly);
             Func<int, int, int> px = (x, y) => Marshal.ReadByte(data.Ptr, y * data.Stride + x * 4);
-            // Preview (x, y) samples column x * W / 256 and row y * H / 256, counted from the bottom on the CPU path.
-            Func<int, int> row = y => gpu ? y * size.Height / 256 : size.Height - 1 - y * size.Height / 256;
+            // Preview (x, y) samples column x * W / 256 and row y * H / 256, top-down on both paths.
+            Func<int, int> row = y => y * size.Height / 256;
             foreach (int x in new[] { 0, 1, 101, 255 })
                 foreach (int y in new[] { 0, 3, 101, 255 })
                     Assert.Equal((x * size.Width / 256 + row(y) - row(0)) & 255, (px(x, y) - px(0, 0)) & 255);

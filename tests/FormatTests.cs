@@ -23,9 +23,22 @@ namespace ImageSource.Tests
         [Fact]
         public void VideoFormatChangeWhileLiveRestartsInTheNewSizeAndType()
         {
-            using (var dev = Camera.Open(Camera.Mono))
+            var held = new ConcurrentQueue<FilterLibNet.Buffer>();
+            FilterLibNet.Buffer kept;
+            var dev = Camera.Open(Camera.Mono);
+            using (dev)
             {
                 var frames = Frames(dev);
+                // Two buffers of a larger format are kept: one comes back after the change, one after Dispose.
+                dev.VideoFormat = "Y800 (1280x960)";
+                dev.ImageReady += (s, e) =>
+                {
+                    if (held.Count < 2)
+                    {
+                        held.Enqueue(e.Buffer);
+                        e.BufferHandled = true;
+                    }
+                };
                 dev.Start();
                 try
                 {
@@ -35,6 +48,10 @@ namespace ImageSource.Tests
                     Assert.True(dev.LiveVideoRunning);
                     Assert.Equal(new Size(1024, 768), dev.VideoFormatCurrrent);
                     Assert.True(Camera.WaitUntil(() => frames.Any(f => f.Size == dev.VideoFormatCurrrent)));
+                    Assert.True(held.TryDequeue(out kept) && kept.Width == 1280);
+                    dev.ReleaseBuffer(kept);
+                    int count = frames.Count;
+                    Assert.True(Camera.WaitUntil(() => frames.Count > count + 8));
                     dev.SnapImage(false, true);
                     var raw = dev.ImageActiveBuffer;
                     Assert.Equal(TIS.Image.ImageType.Bpp16U, raw.Type);
@@ -49,6 +66,8 @@ namespace ImageSource.Tests
                 Assert.All(after, f => Assert.Equal(dev.VideoFormatCurrrent, f.Size));
                 Assert.All(after, f => Assert.NotEqual(-1, f.N));
             }
+            Assert.True(held.TryDequeue(out kept));
+            dev.ReleaseBuffer(kept);
         }
 
         [Fact]

@@ -165,8 +165,7 @@ namespace ImageSource.Tests
                         Assert.True(Camera.FrameNumber(bmp) >= 0, "bmp");
                     var transformed = dev.GetTransformedImage();
                     Assert.Equal(TIS.Image.ImageType.BGRA_32, transformed.Type);
-                    // Copied row for row from the pipeline buffer, so bottom-up on the CPU path.
-                    Assert.True(Camera.FrameNumber(transformed, gpu) >= 0, "transformed");
+                    Assert.True(Camera.FrameNumber(transformed) >= 0, "transformed");
                 }
                 finally
                 {
