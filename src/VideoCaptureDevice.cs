@@ -453,8 +453,11 @@ namespace ImageSource
                 if (e.Buffer != null && !e.BufferHandled)
                     ReleaseBuffer(e.Buffer);
             }
-            // Set even when processing throws, so that Stop cannot block forever.
-            _waitHandle.Set();
+            finally
+            {
+                // Set even when processing throws, so that Stop cannot block forever.
+                _waitHandle.Set();
+            }
         }
 
         private unsafe ImageData ImageDataFromBufferData(BufferData buffer, bool d3d11)
