@@ -19,7 +19,7 @@ namespace ImageSource
 {
     public class VideoCaptureDevice : ImageSourceEventContext, IDisposable
     {
-        DeviceSettings _DeviceSettings;
+        DeviceSettings _deviceSettings;
         private void LoadSettings()
         {
             string path = Path.Combine(ProgramPath, "device.xml");
@@ -28,16 +28,16 @@ namespace ImageSource
                 // On first run a default device.xml is written so that the flags can be edited
                 // later. Any read or write failure falls back to defaults, with the GPU on.
                 if (File.Exists(path))
-                    _DeviceSettings = (DeviceSettings)Serialization.DeserializeFromXML(typeof(DeviceSettings), path);
+                    _deviceSettings = (DeviceSettings)Serialization.DeserializeFromXML(typeof(DeviceSettings), path);
                 else
                 {
-                    _DeviceSettings = new DeviceSettings();
-                    Serialization.SerializeToXML(typeof(DeviceSettings), _DeviceSettings, path);
+                    _deviceSettings = new DeviceSettings();
+                    Serialization.SerializeToXML(typeof(DeviceSettings), _deviceSettings, path);
                 }
             }
             catch
             {
-                _DeviceSettings = new DeviceSettings();
+                _deviceSettings = new DeviceSettings();
             }
         }
         public class DeviceSettings
@@ -345,7 +345,7 @@ namespace ImageSource
                         using (var d = _transformedImageDesc.GetImageData(ImageLockMode.WriteOnly))
                         {
                             // As in OnSnapImage, only the bottom-up CPU buffer is flipped.
-                            if (_DeviceSettings.GPU)
+                            if (_deviceSettings.GPU)
                                 ColorConversion.CopyByLines((void*)d.Ptr, d.Stride, (void*)b.Ptr, b.Stride, b.Height, d.Stride);
                             else
                                 ColorConversion.CopyByLinesFlipped((void*)d.Ptr, d.Stride, (void*)b.Ptr, b.Stride, b.Height, d.Stride);
@@ -395,7 +395,7 @@ namespace ImageSource
                     if (_livePauseNextFrame)
                     {
                         _livePauseNextFrame = false;
-                        _LivePauseCopy = ImageDescriptor.CreateCopy(e.ImageDescriptor.Type, e.ImageDescriptor, ref _LivePauseCopy, true);
+                        _livePauseCopy = ImageDescriptor.CreateCopy(e.ImageDescriptor.Type, e.ImageDescriptor, ref _livePauseCopy, true);
                         _source.LivePause = true;
                     }
                     // This invalidates the cached GetTransformedImage result, so the next call
@@ -412,7 +412,7 @@ namespace ImageSource
                             _startTime = curTicks;
 
                         e.Buffer.TimeStamp = curTicks;
-                        if (_DeviceSettings.GPU)
+                        if (_deviceSettings.GPU)
                         {
                             var d3d11 = _filterPipeline.D3D11Device;
                             UpdateColorPicker(d3d11, e.Buffer);
@@ -601,7 +601,7 @@ namespace ImageSource
                 case PropertyID.VideoFormat:
                     // The picker and histogram targets are dropped after a format change. They are
                     // recreated lazily at the right size on the next request.
-                    DispseBuffers();
+                    DisposeBuffers();
                     break;
             }
             if (PropertyChanged != null)
@@ -613,7 +613,7 @@ namespace ImageSource
             _filterPipeline = new ICFilterPipeline(this);
             _filterPipeline.PipelineChange += new EventHandler(_filterPipeline_PipelineChange);
             _filterPipeline.PipelineChanged += new EventHandler(_filterPipeline_PipelineChanged);
-            _filterPipeline.UpdatePipeline(_DeviceSettings.GPU ? FilterLibNet.DeviceType.Direct3D11 : FilterLibNet.DeviceType.CPU, Source, FilterLibNet.ImageType.Unknown);
+            _filterPipeline.UpdatePipeline(_deviceSettings.GPU ? FilterLibNet.DeviceType.Direct3D11 : FilterLibNet.DeviceType.CPU, Source, FilterLibNet.ImageType.Unknown);
         }
 
         private void CreateFilterProperties()
@@ -624,12 +624,12 @@ namespace ImageSource
             var isRGB = VideoFormatsAvailable && VideoFormats.Any(f => f.Contains("RGB") || f.Contains("MJPG") || f.Contains("YUY2"));
             var isMono = VideoFormatsAvailable && VideoFormats.Any(f => f.Contains("Y16") || f.Contains("Y800"));
 
-            var debayerAndBlackAndWite = !(_source.BayerFormat != BayerFormat.NONE && (isMono || isRGB));
+            var debayerAndBlackAndWhite = !(_source.BayerFormat != BayerFormat.NONE && (isMono || isRGB));
 
             ////add filter properties
             _source.PropertyList.Add(new GenericFilterProperty(this, PropertyID.Brightness, "debayer", "brightness", "Exposure"));
             _source.PropertyList.Add(new GenericFilterProperty(this, PropertyID.Contrast, "debayer", "contrast", "Exposure"));
-            if (!debayerAndBlackAndWite)
+            if (!debayerAndBlackAndWhite)
             {
                 _source.PropertyList.Add(new GenericFilterProperty(this, PropertyID.Hue, "debayer", "hue", "Color"));
                 _source.PropertyList.Add(new GenericFilterProperty(this, PropertyID.Saturation, "debayer", "saturation", "Color"));
@@ -643,7 +643,7 @@ namespace ImageSource
 
 
             var iCImageSource = (this.Source as ICImageSource);
-            if (_DeviceSettings.GPU && isMono)
+            if (_deviceSettings.GPU && isMono)
             {
                 // Stacking needs the GPU pipeline and a mono format. It is withheld from the
                 // Conexant and HD-SDI classes and from that camera model.
@@ -652,7 +652,7 @@ namespace ImageSource
                         _source.PropertyList.Add(new ICStackingProperty(this));
             }
 
-            if (_DeviceSettings.GPU || !isMono)
+            if (_deviceSettings.GPU || !isMono)
                 _source.PropertyList.Add(new ICTonemappingProperty(this));
 
             if (_source is ICImageSource)
@@ -668,12 +668,12 @@ namespace ImageSource
                     }
                 }
             }
-            if (_DeviceSettings != null)
+            if (_deviceSettings != null)
             {
-                if (_DeviceSettings.DebugOverlayProperty)
+                if (_deviceSettings.DebugOverlayProperty)
                     _source.PropertyList.Add(new ICDebugOverlayProperty(this));
 
-                if (_DeviceSettings.GPU)
+                if (_deviceSettings.GPU)
                 {
                     try
                     {
@@ -687,28 +687,28 @@ namespace ImageSource
                         Log.WriteException(ex);
                     }
                 }
-                if (_DeviceSettings.SmoothMotionProperty)
+                if (_deviceSettings.SmoothMotionProperty)
                     _source.PropertyList.Add(new ICSmoothMotion(this));
 
 
-                if (_DeviceSettings.FilterParams)
+                if (_deviceSettings.FilterParams)
                 {
                     foreach (var f in Pipeline.Filters)
                     {
-                        Dictionary<string, PropertyElementID> patameters = new Dictionary<string, PropertyElementID>();
+                        Dictionary<string, PropertyElementID> parameters = new Dictionary<string, PropertyElementID>();
 
                         foreach (var p in f.Parameters)
-                            patameters.Add(p.Name, PropertyElementID.Unknown);
+                            parameters.Add(p.Name, PropertyElementID.Unknown);
 
-                        GenericFilterProperty itf = new GenericFilterProperty(this, PropertyID.FilterPipelineProperty, "Filter Pipeline", f.Name, patameters);
-                        itf.Name = f.Name;
-                        _source.PropertyList.Add(itf);
+                        GenericFilterProperty filterProperty = new GenericFilterProperty(this, PropertyID.FilterPipelineProperty, "Filter Pipeline", f.Name, parameters);
+                        filterProperty.Name = f.Name;
+                        _source.PropertyList.Add(filterProperty);
                     }
                 }
             }
             // Orders properties by their numeric PropertyID value so that the list order is
             // independent of the insertion order above.
-            _source.PropertyList.Sort((a, b) => (int)Convert.ChangeType(a.ID, a.ID.GetTypeCode()) - (int)Convert.ChangeType(b.ID, b.ID.GetTypeCode()));
+            _source.PropertyList.Sort((a, b) => (int)a.ID - (int)b.ID);
         }
 
         private void CreateGenericPropertyEvents()
@@ -1037,7 +1037,7 @@ namespace ImageSource
             }
         }
 
-        Bitmap _snapedImage;
+        Bitmap _snappedImage;
         volatile bool _snapImage;
         public Bitmap SnapImage(bool transformed = true, bool raw = false)
         {
@@ -1066,8 +1066,8 @@ namespace ImageSource
                     if (_source.LivePause)
                     {
                         _snapImage = false;
-                        var img = TransformImage(_LivePauseCopy);
-                        OnSnapImage(img, _LivePauseCopy);
+                        var img = TransformImage(_livePauseCopy);
+                        OnSnapImage(img, _livePauseCopy);
                         _filterPipeline.ReleaseBuffer(img);
                     }
 
@@ -1076,7 +1076,7 @@ namespace ImageSource
                     // Cancellation surfaces as OperationCanceledException and yields null.
                     _snapWaitHandle.Wait(_cancel.Token);
                     if (transformed)
-                        res = new Bitmap(_snapedImage);
+                        res = new Bitmap(_snappedImage);
                 }
                 catch (OperationCanceledException)
                 {
@@ -1093,31 +1093,31 @@ namespace ImageSource
             if (_snapTransformed)
             {
                 _snapTransformed = false;
-                ImageUtil.CreateBitmap(buffer.Width, buffer.Height, ref _snapedImage);
+                ImageUtil.CreateBitmap(buffer.Width, buffer.Height, ref _snappedImage);
                 using (FilterLibNet.BufferData img = buffer.GetBufferData(FilterLibNet.AccesType.READ))
                 {
-                    var bmp = _snapedImage.LockBits(new Rectangle(0, 0, _snapedImage.Width, _snapedImage.Height), ImageLockMode.WriteOnly, _snapedImage.PixelFormat);
+                    var bmp = _snappedImage.LockBits(new Rectangle(0, 0, _snappedImage.Width, _snappedImage.Height), ImageLockMode.WriteOnly, _snappedImage.PixelFormat);
                     // The GPU and CPU pipelines store rows in opposite vertical order, so only the
                     // CPU path is flipped when copied into the bitmap.
-                    if (_DeviceSettings.GPU)
+                    if (_deviceSettings.GPU)
                         ColorConversion.CopyByLines((void*)bmp.Scan0, bmp.Stride, (void*)img.Ptr, img.Stride, img.Height, bmp.Stride);
                     else
                         ColorConversion.CopyByLinesFlipped((void*)bmp.Scan0, bmp.Stride, (void*)img.Ptr, img.Stride, img.Height, bmp.Stride);
-                    _snapedImage.UnlockBits(bmp);
+                    _snappedImage.UnlockBits(bmp);
                 }
             }
             else if (_snapRaw)
             {
                 _snapRaw = false;
-                if (_snapedRaw != null)
-                    _snapedRaw.Dispose();
-                _snapedRaw = new ImageDescriptor(imgDesc);
+                if (_snappedRaw != null)
+                    _snappedRaw.Dispose();
+                _snappedRaw = new ImageDescriptor(imgDesc);
             }
             // Releases the thread blocked in SnapImage, whichever branch ran.
             _snapWaitHandle.Set();
         }
 
-        ImageDescriptor _snapedRaw;
+        ImageDescriptor _snappedRaw;
 
         public ImageDescriptor ImageActiveBuffer
         {
@@ -1126,8 +1126,8 @@ namespace ImageSource
                 lock (_snapImageLock)
                 {
                     // Copied under the snap lock so that a concurrent raw snap cannot replace
-                    // _snapedRaw mid-copy.
-                    return new ImageDescriptor(_snapedRaw);
+                    // _snappedRaw mid-copy.
+                    return new ImageDescriptor(_snappedRaw);
                 }
             }
         }
@@ -1359,7 +1359,7 @@ namespace ImageSource
             d3d11.CopyResource(target);
         }
 
-        private void DispseBuffers()
+        private void DisposeBuffers()
         {
             if (_colorPickTarget != null)
             {
@@ -1375,7 +1375,7 @@ namespace ImageSource
 
         private void Release()
         {
-            DispseBuffers();
+            DisposeBuffers();
             if (_histImage != null)
             {
                 _histImage.Dispose();
@@ -1398,13 +1398,13 @@ namespace ImageSource
             }
         }
 
-        volatile bool _diposed = false;
+        volatile bool _disposed = false;
         public void Dispose()
         {
-            if (!_diposed)
+            if (!_disposed)
             {
-                _diposed = true;
-                DispseBuffers();
+                _disposed = true;
+                DisposeBuffers();
                 if (_histImage != null)
                 {
                     _histImage.Dispose();
@@ -1417,7 +1417,7 @@ namespace ImageSource
             }
         }
 
-        ImageDescriptor _LivePauseCopy;
+        ImageDescriptor _livePauseCopy;
         volatile bool _livePauseNextFrame = false;
     }
 }
