@@ -24,40 +24,40 @@ namespace ImageSource
         private ImageDescriptor _cachedInstance = null;
 
         private WdrFilter _wdrFilter;
-        private PolarizationFilter _PolarizationFilter;
+        private PolarizationFilter _polarizationFilter;
 
-        private SensorType Type = SensorType.X250;
+        private SensorType _sensorType = SensorType.X250;
 
-        public FrameFilterContainer(WdrFilter wdrFilter, PolarizationFilter _polFilter, string deviceName)
+        public FrameFilterContainer(WdrFilter wdrFilter, PolarizationFilter polarizationFilter, string deviceName)
         {
             _wdrFilter = wdrFilter;
-            _PolarizationFilter = _polFilter;
+            _polarizationFilter = polarizationFilter;
             if (deviceName.ToLower().Contains("x250"))
             {
-                Type = SensorType.X250;
+                _sensorType = SensorType.X250;
             }
             else if (deviceName.ToLower().Contains("x252"))
             {
-                Type = SensorType.X252;
+                _sensorType = SensorType.X252;
             }
             else if (deviceName.ToLower().Contains("x264"))
             {
-                Type = SensorType.x264;
+                _sensorType = SensorType.x264;
             }
             else if(deviceName.ToLower().Contains("x265"))
             {
                 // x265 sensors are stored as x264, so they share the same trigger bit layout.
-                Type = SensorType.x264;
+                _sensorType = SensorType.x264;
             }
             else if (deviceName.ToLower().Contains("x273"))
             {
-                Type = SensorType.x273;
+                _sensorType = SensorType.x273;
             }
             else
             {
                 // Any unrecognized device name is treated as x267, which uses the default bit
                 // position below.
-                Type = SensorType.x267;
+                _sensorType = SensorType.x267;
             }
         }
 
@@ -90,25 +90,25 @@ namespace ImageSource
                 uint trig = 0;
 
                 // Abfrage Trigger-Source
-                var bytes = new byte[256];
+                byte[] bytes;
                 if (MediaSampleInfo.TryQueryRaw(src, MediaSampleInfoQueryMmf, out bytes))
                 {
-                    var uInt32 = BitConverter.ToUInt32(bytes, 0);
+                    var infoWord = BitConverter.ToUInt32(bytes, 0);
                     // The trigger ID is two bits wide, 0..3. It sits at bits 20–21 by default and
                     // at bits 22–23 for X250/X252. Example: word 0x00C00000 gives 3 on X250 and 0
                     // on x264.
-                    var triggerId = (uInt32 >> 20) & 3;
-                    if (Type == SensorType.X250)
+                    var triggerId = (infoWord >> 20) & 3;
+                    if (_sensorType == SensorType.X250)
                     {
-                        triggerId = (uInt32 >> 22) & 3;
+                        triggerId = (infoWord >> 22) & 3;
                     }
-                    else if (Type == SensorType.X252)
+                    else if (_sensorType == SensorType.X252)
                     {
-                        triggerId = (uInt32 >> 22) & 3;
+                        triggerId = (infoWord >> 22) & 3;
                     }
-                    else if (Type == SensorType.x264 || Type == SensorType.x265)
+                    else if (_sensorType == SensorType.x264 || _sensorType == SensorType.x265)
                     {
-                        triggerId = (uInt32 >> 20) & 3;
+                        triggerId = (infoWord >> 20) & 3;
                     }
                     // If the query fails, the trigger ID stays 0.
                     trig = triggerId;
@@ -122,18 +122,17 @@ namespace ImageSource
                 {
                     // The WDR output is 16-bit and reuses its own cached descriptor, so a later
                     // frame overwrites the data an earlier event handler received.
-                    var outTmp = ImageDescriptor.Create(new Size(input.Width, input.Height), ImageType.Bpp16U, ref _cachedInstance);
-                    outTmp.ID = trig;
-                    _wdrFilter.Transform(input, outTmp);
-                    ImageAvailable(this, new ImageReadyEventArgs(outTmp));
+                    var wdrImage = ImageDescriptor.Create(new Size(input.Width, input.Height), ImageType.Bpp16U, ref _cachedInstance);
+                    wdrImage.ID = trig;
+                    _wdrFilter.Transform(input, wdrImage);
+                    ImageAvailable(this, new ImageReadyEventArgs(wdrImage));
                 }
-                else if (_PolarizationFilter != null && _PolarizationFilter.Enabled)
+                else if (_polarizationFilter != null && _polarizationFilter.Enabled)
                 {
                     // Only _cachedInstance is filled in here; the return value is not used.
                     ImageDescriptor.Create(new Size(input.Width, input.Height), ImageType.Bpp32, ref _cachedInstance);
 
-                    var out3 = _PolarizationFilter.Transform(input, _cachedInstance);
-                    ImageAvailable(this, new ImageReadyEventArgs(out3));
+                    ImageAvailable(this, new ImageReadyEventArgs(_polarizationFilter.Transform(input, _cachedInstance)));
                 }
                 else
                 {

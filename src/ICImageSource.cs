@@ -27,7 +27,7 @@ namespace ImageSource
     private ImageSourceEventContext _eventContext = null;
 
     WdrFilter _wdrFilter = null;
-    PolarizationFilter _prolirizationFilter = null;
+    PolarizationFilter _polarizationFilter = null;
 
     private bool _autoWDR = false;
     private bool _blockMfoRemap = false;
@@ -63,7 +63,7 @@ namespace ImageSource
 
       SetInternalDevice(name);
 
-      InitPorperties();
+      InitProperties();
 
       InitWDR();
 
@@ -152,7 +152,7 @@ namespace ImageSource
                   // In order to calculate the correct intensity and color values, we need a debayering.
                   // This needs to take place before the wdr.
                   case 37889:
-                    _prolirizationFilter = new PolarizationFilter();
+                    _polarizationFilter = new PolarizationFilter();
                     break;
 
                   case 33799:
@@ -201,12 +201,12 @@ namespace ImageSource
       }
     }
 
-    float[] _ColorMatrix = { 1, 0, 0, 0, 1, 0, 0, 0, 1 };
+    float[] _colorMatrix = { 1, 0, 0, 0, 1, 0, 0, 0, 1 };
     public float[] ColorMatrix
     {
       get
       {
-        return _ColorMatrix;
+        return _colorMatrix;
       }
     }
 
@@ -216,7 +216,7 @@ namespace ImageSource
       // identity.
       if(camInfo.DeviceType == (CameraInfo.DeviceType)4)
       {
-        _ColorMatrix = ColorMatrixInfo.GetColorMatrix(_ic.Device, camInfo.SensorType, driverInfo.DeviceSubClass);
+        _colorMatrix = ColorMatrixInfo.GetColorMatrix(_ic.Device, camInfo.SensorType, driverInfo.DeviceSubClass);
       }
     }
 
@@ -297,7 +297,7 @@ namespace ImageSource
       }
 
       //Create instance of FrameFilterContainer
-      FrameFilterContainer filterContainer = new FrameFilterContainer(_wdrFilter, _prolirizationFilter, _ic.Device);
+      FrameFilterContainer filterContainer = new FrameFilterContainer(_wdrFilter, _polarizationFilter, _ic.Device);
       filterContainer.ImageAvailable += _ic_ImageAvailable;
 
       // Every frame passes through the filter container, which runs the polarization and WDR
@@ -305,7 +305,7 @@ namespace ImageSource
       frameHandlerSink.FrameFilters.Add(_ic.FrameFilterCreate(filterContainer));
     }
 
-    private void InitPorperties()
+    private void InitProperties()
     {
       PropertyList = ICPropertyFactory.CreateProperties(this);
       // _properties is set again after the insert so both names refer to the finished list; the
@@ -353,7 +353,7 @@ namespace ImageSource
 
     private void InitWDR()
     {
-      RemapMultiFrameOutputModeproperty();
+      RemapMultiFrameOutputModeProperty();
     }
 
     public bool AutoWDR
@@ -509,7 +509,7 @@ namespace ImageSource
 
     //It is not defined in which order properties have to be set.
     //Therefore, mfoSwitch, mfoAuto, mfoStacking and mfoBufferCount may change their order.
-    private void RemapMultiFrameOutputModeproperty()
+    private void RemapMultiFrameOutputModeProperty()
     {
       if(_blockMfoRemap)
       {
@@ -556,10 +556,10 @@ namespace ImageSource
           }
         }
 
-        RemapMultiFrameOutputModeproperty();
+        RemapMultiFrameOutputModeProperty();
       }
 
-      if(_prolirizationFilter != null)
+      if(_polarizationFilter != null)
       {
         if(e.PropertyID == PropertyID.Polarization)
         {
@@ -568,7 +568,7 @@ namespace ImageSource
             SwitchInterface switchItf = (SwitchInterface)e.Value;
             if(switchItf != null)
             {
-              _prolirizationFilter.Enabled = switchItf.Switch;
+              _polarizationFilter.Enabled = switchItf.Switch;
             }
           }
           else if(e.ElementID == PropertyElementID.ViewMode)
@@ -576,7 +576,7 @@ namespace ImageSource
             ListValueInterface viewItf = (ListValueInterface)e.Value;
             if(viewItf != null)
             {
-              _prolirizationFilter.ViewMode = viewItf.Value;
+              _polarizationFilter.ViewMode = viewItf.Value;
             }
           }
         }

@@ -12,7 +12,7 @@ namespace ImageSource
   {
     private TIS.Imaging.ICImagingControl _ic = null;
 
-    private List<string> IngonreList = new List<string>
+    private List<string> IgnoreList = new List<string>
       {
         "mc4"
       };
@@ -48,14 +48,13 @@ namespace ImageSource
         _serialDict = new Dictionary<string, string>();
         _devices = new List<string>();
 
-        TIS.Imaging.Device[] dev = IC.Devices;
-        foreach(var device in dev)
+        foreach(var device in IC.Devices)
         {
           try
           {
             // Devices whose name contains an ignore entry, compared case-insensitively, are never
             // listed.
-            if(!IngonreList.Any(s => device.Name.ToUpper().Contains(s.ToUpper())))
+            if(!IgnoreList.Any(s => device.Name.ToUpper().Contains(s.ToUpper())))
             {
               string serial = string.Empty;
               device.GetSerialNumber(out serial);

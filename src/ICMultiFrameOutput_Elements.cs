@@ -42,7 +42,7 @@ namespace ImageSource
         }
       }
 
-      public ICMultiFrameOutputAutoItf(Property multiFrameOutputPtroperty, ICPropertyElement element, Guid guid)
+      public ICMultiFrameOutputAutoItf(Property multiFrameOutputProperty, ICPropertyElement element, Guid guid)
         : base(element, PropertyInterfaceID.Switch)
       {
         Guid = guid;
@@ -52,7 +52,7 @@ namespace ImageSource
 
         // Requires a Value element with a Switch interface on the property; otherwise First throws
         // during construction.
-        _multiFrameOutputModeSwitch = multiFrameOutputPtroperty.Elements
+        _multiFrameOutputModeSwitch = multiFrameOutputProperty.Elements
           .First(e => e.ID == PropertyElementID.Value).Interfaces
           .First(i => i.ID == PropertyInterfaceID.Switch) as SwitchInterface;
         Update();
@@ -120,7 +120,7 @@ namespace ImageSource
         }
       }
 
-      public ICMultiFrameOutputStackingItf(Property multiFrameOutputPtroperty, ICPropertyElement element, Guid guid)
+      public ICMultiFrameOutputStackingItf(Property multiFrameOutputProperty, ICPropertyElement element, Guid guid)
         : base(element, PropertyInterfaceID.Switch)
       {
         Guid = guid;
@@ -128,7 +128,7 @@ namespace ImageSource
         ICProperty property = element.Property as ICProperty;
         _source = property.Source as ICImageSource;
 
-        _multiFrameOutputModeSwitch = multiFrameOutputPtroperty.Elements
+        _multiFrameOutputModeSwitch = multiFrameOutputProperty.Elements
           .First(e => e.ID == PropertyElementID.Value).Interfaces
           .First(i => i.ID == PropertyInterfaceID.Switch) as SwitchInterface;
         Update();
@@ -173,21 +173,21 @@ namespace ImageSource
       }
     }
 
-    public static void Init(Property multiFrameOutputPtroperty)
+    public static void Init(Property multiFrameOutputProperty)
     {
-      var multiFrameOutputAutoElement = new ICPropertyElement(multiFrameOutputPtroperty, PropertyElementID.Auto, new List<PropertyInterface>(),
+      var multiFrameOutputAutoElement = new ICPropertyElement(multiFrameOutputProperty, PropertyElementID.Auto, new List<PropertyInterface>(),
         ICMultiFrameOutputAutoElement);
       // The stacking element is given the stacking interface GUID, so its element and its
       // interface share one GUID, and the stacking element GUID is unused.
-      var multiFrameOutputStackingElement = new ICPropertyElement(multiFrameOutputPtroperty, PropertyElementID.Stacking, new List<PropertyInterface>(),
+      var multiFrameOutputStackingElement = new ICPropertyElement(multiFrameOutputProperty, PropertyElementID.Stacking, new List<PropertyInterface>(),
         ICMultiFrameOutputStackingInterface);
 
       (multiFrameOutputAutoElement.Interfaces as List<PropertyInterface>)
-        .Add(new ICMultiFrameOutput_Elements.ICMultiFrameOutputAutoItf(multiFrameOutputPtroperty, multiFrameOutputAutoElement, ICMultiFrameOutputAutoInterface));
+        .Add(new ICMultiFrameOutputAutoItf(multiFrameOutputProperty, multiFrameOutputAutoElement, ICMultiFrameOutputAutoInterface));
       (multiFrameOutputStackingElement.Interfaces as List<PropertyInterface>)
-        .Add(new ICMultiFrameOutput_Elements.ICMultiFrameOutputStackingItf(multiFrameOutputPtroperty, multiFrameOutputStackingElement, ICMultiFrameOutputStackingInterface));
+        .Add(new ICMultiFrameOutputStackingItf(multiFrameOutputProperty, multiFrameOutputStackingElement, ICMultiFrameOutputStackingInterface));
 
-      (multiFrameOutputPtroperty as ICProperty).AddElements(new List<PropertyElement>()
+      (multiFrameOutputProperty as ICProperty).AddElements(new List<PropertyElement>()
       {
         multiFrameOutputAutoElement,
         multiFrameOutputStackingElement
