@@ -32,11 +32,11 @@ namespace ImageSource
         private Buffer _prevOutBuffer;
         private ConcurrentQueue<Buffer> _bufferCollection = new ConcurrentQueue<Buffer>();
         private Buffer[] _poolBuffers = new Buffer[0];
-        private System.Threading.ManualResetEventSlim _imageAvailableWaitHAndle = new System.Threading.ManualResetEventSlim();
+        private System.Threading.ManualResetEventSlim _imageAvailableWaitHandle = new System.Threading.ManualResetEventSlim();
         private System.Threading.ManualResetEventSlim _waitHandle = new System.Threading.ManualResetEventSlim();
         private volatile bool _isGpuPipeline;
         private volatile bool _hasPipeline;
-        private bool _UpdateSrcBuffer = false; // detecting changes in image format
+        private bool _updateSrcBuffer = false; // detecting changes in image format
         private bool _releaseBufferCollection = false; // detecting changes in image (pipeline) format
 
         public FilterPipeline Pipeline { get { return _pipeline; } }
@@ -93,17 +93,17 @@ namespace ImageSource
 				{
 					unsafe
 					{
-						byte* srcPtr = (byte*)srcData.BytePtr;
+						byte* srcPtr = srcData.BytePtr;
 						int upStride = Math.Abs(srcData.Stride);
-						int Stride = upStride;
+						int stride = upStride;
 						if (flipSrc)
 						{
 							// With flipSrc the copy starts at the last source row and walks upward
 							// with a negative stride, so the buffer receives the image upside
 							// down. Example: height 480 and stride 2560 start at byte offset 2560
 							// * 479.
-							srcPtr = (byte*)srcData.BytePtr + (upStride * (srcData.Height - 1));
-							Stride = -upStride;
+							srcPtr = srcData.BytePtr + (upStride * (srcData.Height - 1));
+							stride = -upStride;
 						}
 
 						using (var destData = _srcBuffer.GetBufferData(AccesType.WriteOnly))
@@ -113,7 +113,7 @@ namespace ImageSource
 								// Copies row by row because the source and destination strides can
 								// differ. Exactly upStride bytes are copied per row, so the
 								// destination row must be at least that wide.
-								NativeMethods.MemCpy((void*)(destData.Ptr + (i * destData.Stride)), (void*)(srcPtr + (i * Stride)), upStride);
+								NativeMethods.MemCpy((void*)(destData.Ptr + (i * destData.Stride)), (void*)(srcPtr + (i * stride)), upStride);
 							}
 						}
 					}
@@ -218,15 +218,12 @@ namespace ImageSource
 
             lock (this)
             {
-                int w = _videoDevice.VideoFormatCurrrent.Width;
-                int h = _videoDevice.VideoFormatCurrrent.Height;
-
                 _isGpuPipeline = type == FilterLibNet.DeviceType.GPU_PREFERRED;
                 _device = new Device(type);
                 _pipeline = new FilterPipeline(_device);
                 // Both flags make the next Run rebuild the source buffer and the output pool
                 // against the new pipeline. Buffers from the old device cannot be reused.
-                _UpdateSrcBuffer = true;
+                _updateSrcBuffer = true;
                 _releaseBufferCollection = true;
                 // Stacking filter
                 if (type == FilterLibNet.DeviceType.GPU_PREFERRED && source.ToString() != "DMK 37UX250-P" && !String.IsNullOrEmpty(_videoDevice.VideoFormat))
@@ -292,22 +289,22 @@ namespace ImageSource
             
             if (_srcBuffer != null)
             {
-                if (_UpdateSrcBuffer || _srcBuffer.Width != w || _srcBuffer.Height != h || _srcBuffer.Format != imageType)
+                if (_updateSrcBuffer || _srcBuffer.Width != w || _srcBuffer.Height != h || _srcBuffer.Format != imageType)
                 {
                     _srcBuffer.Dispose();
                     _srcBuffer = null;
                 }
             }
 
-            // The source buffer is also recreated when _UpdateSrcBuffer is set, even if the size
+            // The source buffer is also recreated when _updateSrcBuffer is set, even if the size
             // and format are unchanged, because a new pipeline needs buffers from its own device.
-            if (_srcBuffer == null || _UpdateSrcBuffer)
+            if (_srcBuffer == null || _updateSrcBuffer)
             {
                 Console.WriteLine("--CreateSrcBuffer--");
                 _srcBuffer = _pipeline.CreateBuffer(w, h, imageType);
                 _srcBuffer.SetDebugName("SourceBuffer");
             }
-            _UpdateSrcBuffer = false;
+            _updateSrcBuffer = false;
         }
         public void UpdateBuffers()
         {

@@ -149,7 +149,7 @@ namespace ImageSource
         /// </summary>
         private struct precalc_value
         {
-            public float sgrtVal;
+            public float sqrtVal;
             public float atanVal;
         }
 
@@ -158,7 +158,7 @@ namespace ImageSource
         /// -255..255. Row and column 511 are never filled, and a difference outside that range
         /// would read the wrong entry or index out of bounds.
         /// </summary>
-        precalc_value[] data = new precalc_value[512 * 512];
+        precalc_value[] precalc_table = new precalc_value[512 * 512];
         /// <summary>
         /// Hue-by-value colour table with 360 hues times 256 value steps. The index is hue * 256 +
         /// value.
@@ -174,14 +174,14 @@ namespace ImageSource
                     // The factor 57.2958 turns radians into degrees. Subtracting 90 puts atan2(1,
                     // 0) at hue 0. For example, y=0 and x=1 gives 0 - 90 = -90, which wraps to
                     // 270.
-                    float value = (float)Math.Atan2((double)y, (double)x) * 57.2958f - 90f;
+                    float value = (float)Math.Atan2(y, x) * 57.2958f - 90f;
                     if (value < 0f)
                         value += 360f;
 
                     // Here y is the first index and x the second. The callers pass diff_h as the
                     // first index and diff_v as the second.
-                    data[(y + 255) * 512 + x + 255].atanVal = value;
-                    data[(y + 255) * 512 + x + 255].sgrtVal = (float)Math.Sqrt((float)(x * x + y * y));
+                    precalc_table[(y + 255) * 512 + x + 255].atanVal = value;
+                    precalc_table[(y + 255) * 512 + x + 255].sqrtVal = (float)Math.Sqrt(x * x + y * y);
                 }
             }
             for (int h = 0; h < 360; h++)
@@ -275,10 +275,7 @@ namespace ImageSource
         private unsafe void SpecificAngleAlgorithm(IPixelData srcData, ImageData dstData, int ix, int iy)
         {
             BGRA pixel_rgb = new BGRA();
-            byte* dstPtr = (byte*)dstData.BytePtr;
-            int dst_y = 0;
-            int hw = dstData.Width / 2;
-            int hh = dstData.Height / 2;
+            byte* dstPtr = dstData.BytePtr;
             // Both loops stop one pixel short of the edge, so an odd width or height leaves the
             // last column or row unwritten.
             for (int j = 0; j < dstData.Height - 1; j += 2)
@@ -302,10 +299,7 @@ namespace ImageSource
                     dstReaderWriter_dst_line1 += 2;
                     dstReaderWriter_dst_line2 += 2;
                 }
-                dst_y += 1;
             }
-
-
         }
 
         /// <summary>
@@ -318,7 +312,7 @@ namespace ImageSource
             BGRA pixel1_rgb = new BGRA();
             BGRA pixel2_rgb = new BGRA();
             BGRA pixel3_rgb = new BGRA();
-            byte* dstPtr = (byte*)dstData.BytePtr;
+            byte* dstPtr = dstData.BytePtr;
             int dst_y = 0;
             int hw = dstData.Width / 2;
             int hh = dstData.Height / 2;
@@ -377,7 +371,7 @@ namespace ImageSource
         private unsafe void AverageAlgorithm(IPixelData srcData, ImageData dstData)
         {
             BGRA pixel0_rgb = new BGRA();
-            byte* dstPtr = (byte*)dstData.BytePtr;
+            byte* dstPtr = dstData.BytePtr;
             for (int j = 0; j < dstData.Height - 1; j += 2)
             {
                 BGRA* dstReaderWriter_dst_line1 = (BGRA*)(dstPtr + dstData.Stride * j);
@@ -413,7 +407,7 @@ namespace ImageSource
         private unsafe void PolValueAlgorithm(IPixelData srcData, ImageData dstData)
         {
             BGRA pixel0_rgb = new BGRA();
-            byte* dstPtr = (byte*)dstData.BytePtr;
+            byte* dstPtr = dstData.BytePtr;
             for (int j = 0; j < dstData.Height - 1; j += 2)
             {
                 BGRA* dstReaderWriter_dst_line1 = (BGRA*)(dstPtr + dstData.Stride * j);
@@ -457,7 +451,7 @@ namespace ImageSource
         private unsafe void MinimumAlgorithm(IPixelData srcData, ImageData dstData)
         {
             BGRA pixel0_rgb = new BGRA();
-            byte* dstPtr = (byte*)dstData.BytePtr;
+            byte* dstPtr = dstData.BytePtr;
             for (int j = 0; j < dstData.Height - 1; j += 2)
             {
                 BGRA* dstReaderWriter_dst_line1 = (BGRA*)(dstPtr + dstData.Stride * j);
@@ -491,7 +485,7 @@ namespace ImageSource
         private unsafe void MaximumAlgorithm(IPixelData srcData, ImageData dstData)
         {
             BGRA pixel0_rgb = new BGRA();
-            byte* dstPtr = (byte*)dstData.BytePtr;
+            byte* dstPtr = dstData.BytePtr;
             for (int j = 0; j < dstData.Height - 1; j += 2)
             {
                 BGRA* dstReaderWriter_dst_line1 = (BGRA*)(dstPtr + dstData.Stride * j);
@@ -529,7 +523,7 @@ namespace ImageSource
             color.r = 255;
             color.g = 0;
             color.b = 255;
-            byte* dstPtr = (byte*)dstData.BytePtr;
+            byte* dstPtr = dstData.BytePtr;
             for (int j = 0; j < dstData.Height - 1; j += 2)
             {
                 BGRA* dstReaderWriter_dst_line1 = (BGRA*)(dstPtr + dstData.Stride * j);
@@ -547,10 +541,10 @@ namespace ImageSource
 
                     // Both differences lie in -255..255 because the samples are 0..255, so the
                     // index stays inside the table.
-                    precalc_value pv = data[(diff_h + 255) * 512 + diff_v + 255];
+                    precalc_value pv = precalc_table[(diff_h + 255) * 512 + diff_v + 255];
                     // A black cell, where the sum is 0, is shown as value 0 instead of dividing by
                     // zero. The degree is capped at 1 so that SV * 255 stays at or below 255.
-                    float SV = (sum_v == 0) ? 0f : (float)(Math.Min(1f, (float)pv.sgrtVal / (float)sum_v));
+                    float SV = (sum_v == 0) ? 0f : Math.Min(1f, pv.sqrtVal / sum_v);
                     float H = pv.atanVal;
                     // Truncating H to an integer keeps it within 0..359 in practice, since atanVal
                     // lies below 360.
@@ -643,8 +637,8 @@ namespace ImageSource
                     int diff_h = _0_0 - _0_1;
                     int diff_v = _1_0 - _1_1;
 
-                    precalc_value pv = data[(diff_h + 255) * 512 + diff_v + 255];
-                    float SV = (sum_v == 0) ? 0f : (float)(Math.Min(1f, (float)pv.sgrtVal / (float)sum_v));
+                    precalc_value pv = precalc_table[(diff_h + 255) * 512 + diff_v + 255];
+                    float SV = (sum_v == 0) ? 0f : Math.Min(1f, pv.sqrtVal / sum_v);
                     float H = pv.atanVal;
 
                     color = hsv_rgb_table[((int)H * 256 + (int)(SV * 255f))];
@@ -674,7 +668,7 @@ namespace ImageSource
             int _1_0 = 0;
             int _1_1 = 0;
 
-            byte* dstPtr = (byte*)dstData.BytePtr;
+            byte* dstPtr = dstData.BytePtr;
 
             for (int j = 1; j < dstData.Height - 1; j++)
             {
@@ -729,8 +723,8 @@ namespace ImageSource
                     int diff_h = _0_0 - _0_1;
                     int diff_v = _1_0 - _1_1;
 
-                    precalc_value pv = data[(diff_h + 255) * 512 + diff_v + 255];
-                    float SV = (sum_v == 0) ? 0f : (float)(Math.Min(1f, (float)pv.sgrtVal / (float)sum_v));
+                    precalc_value pv = precalc_table[(diff_h + 255) * 512 + diff_v + 255];
+                    float SV = (sum_v == 0) ? 0f : Math.Min(1f, pv.sqrtVal / sum_v);
                     float H = pv.atanVal;
                     color = hsv_rgb_table[((int)H * 256 + (int)(SV * 255f))];
 
