@@ -124,20 +124,20 @@ namespace ImageSource
       {
         if (_source.DeviceValid && _source.IC.DeviceFrameRateAvailable)
         {
-          var i = _source.IC.DeviceFrameRates.ToList();
+          var rates = _source.IC.DeviceFrameRates.ToList();
 
           // Keys use "." as the decimal separator whatever the culture, so a rate of 7,5 under a
           // comma locale becomes "7.5"; two rates that format alike would make ToDictionary throw
           // on the duplicate key.
-          _fpsDict = i.ToDictionary<float, string>(fps => fps.ToString().Replace(",", "."));
-          _values = i.Select<float, string>(fps => fps.ToString().Replace(",", ".")).ToList();
+          _fpsDict = rates.ToDictionary(fps => fps.ToString().Replace(",", "."));
+          _values = rates.Select(fps => fps.ToString().Replace(",", ".")).ToList();
 
           // The default is the highest rate the device offers, not the 30 fps choice made below.
-          _default = i.Max().ToString().Replace(",", ".");
+          _default = rates.Max().ToString().Replace(",", ".");
           // Picks the listed rate closest to 30 fps as the current value, e.g. from 15, 25 and 60
           // it picks 25; this goes through the Value setter, so it restarts live video and raises
           // change events.
-          Value = _values.OrderBy<string, float>(item => Math.Abs(30 - _fpsDict[item])).First();
+          Value = _values.OrderBy(item => Math.Abs(30 - _fpsDict[item])).First();
         }
       }
 

@@ -232,10 +232,10 @@ namespace ImageSource
                 UpdateInternalList();
 
                 string type = Value.Split('(')[0];
-                int npv = w * h;
+                int pixelCount = w * h;
                 VideoFormat vf =
                     (Element.Property as ICVideoformatProperty).Formats.Where(fmt => fmt.Name.Contains(type)).
-                        OrderBy(item => Math.Abs(npv - (item.Width * item.Height))).FirstOrDefault();
+                        OrderBy(item => Math.Abs(pixelCount - (item.Width * item.Height))).FirstOrDefault();
                 if (vf != null)
                 {
                     Value = vf.Name;
@@ -383,7 +383,7 @@ namespace ImageSource
                             IEnumerable<Size> resultTemplate =
                                 sizes.Select(s => new Size(s.Width / fx, s.Height / fy));
 
-                            IEnumerable<Size> knowSizeTemplate =
+                            IEnumerable<Size> knownSizeTemplate =
                                 knownSizes.Select(s => new Size(s.Width / fx, s.Height / fy));
 
                             list.AddRange(
@@ -392,7 +392,7 @@ namespace ImageSource
                                     .ToArray());
 
                             list.AddRange(
-                                knowSizeTemplate.Where(size => desc.IsValidSize(size))
+                                knownSizeTemplate.Where(size => desc.IsValidSize(size))
                                     .Select(size => desc.CreateVideoFormat(size)).ToArray());
 
                             Size s = desc.MaxSize;
@@ -407,7 +407,7 @@ namespace ImageSource
 
                             worker.AddRange(list.ToArray());
                             worker.Sort((a, b) => a.Width * a.Height - b.Width * b.Height);
-                            resultList.AddRange(worker.Where(pv => (float)(pv.Width * pv.Height) / (1000 * 1000) < 50 ).ToArray());
+                            resultList.AddRange(worker.Where(fmt => (float)(fmt.Width * fmt.Height) / (1000 * 1000) < 50 ).ToArray());
                         }
                     }
 

@@ -115,7 +115,7 @@ namespace ImageSource
                     return;
                 }
 
-                _values = _source.IC.VideoNorms.Select(fps => fps.Name).ToList();
+                _values = _source.IC.VideoNorms.Select(norm => norm.Name).ToList();
                 _default = _source.IC.VideoNorms[0].Name;
 
                 Reset();

@@ -56,8 +56,7 @@ namespace ImageSource
 
         public Version DriverVersion
         {
-            // The literal 0 is RequestID.DriverInfo.
-            get { return KsPropertySet.Get<DriverInfo>(_ksps, TISDriverInfoPropertySetID, 0).DriverVersion; }
+            get { return KsPropertySet.Get<DriverInfo>(_ksps, TISDriverInfoPropertySetID, (int)RequestID.DriverInfo).DriverVersion; }
         }
 
         public int ColorEnhancePropValue

@@ -45,7 +45,7 @@ namespace ImageSource
     {
         public static Guid VCDID_COLORMATRIX = new Guid("{7F7E24E3-7162-42EF-BF5D-99A359CB32F2}");
         private float[] _ccm;
-        private float[]defaultMatrix = new float[9] { 1, 0, 0, 0, 1, 0, 0, 0, 1 };
+        private float[] identityMatrix = new float[9] { 1, 0, 0, 0, 1, 0, 0, 0, 1 };
 
         public ColorMatrixProperty(VideoCaptureDevice device)
             : base(device, PropertyID.ColorMatrix, "Color")
@@ -142,10 +142,10 @@ namespace ImageSource
                     // The camera's matrix is used only if it differs from the identity. Otherwise
                     // the source's ColorMatrix is taken, which is also the fallback when the
                     // camera has no such property.
-                    for (int i = 0; i < defaultMatrix.Length; i++)
+                    for (int i = 0; i < identityMatrix.Length; i++)
                     {
 
-                        if (default_mat[i] != defaultMatrix[i])
+                        if (default_mat[i] != identityMatrix[i])
                         {
                             isDefault = false;
                             break;
@@ -167,9 +167,9 @@ namespace ImageSource
         {
             // The element GUID differs only in the digit selected by the index. The index is
             // clamped to 0..8, so an out-of-range index reads element 0 or 8.
-            Guid VCDElement_Value = new Guid(string.Format("{{57480AA{0}-2883-4C7D-A066-357D07C4527D}}", Math.Max(0, Math.Min(8, index))));
+            Guid elementGuid = new Guid(string.Format("{{57480AA{0}-2883-4C7D-A066-357D07C4527D}}", Math.Max(0, Math.Min(8, index))));
 
-            return (VCDAbsoluteValueProperty)ic.VCDPropertyItems.FindInterface(VCDID_COLORMATRIX, VCDElement_Value, VCDGUIDs.VCDInterface_AbsoluteValue);
+            return (VCDAbsoluteValueProperty)ic.VCDPropertyItems.FindInterface(VCDID_COLORMATRIX, elementGuid, VCDGUIDs.VCDInterface_AbsoluteValue);
         }
 
         private static float GetColorMatrix(TIS.Imaging.ICImagingControl ic, int index)
